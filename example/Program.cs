@@ -32,11 +32,7 @@ using (World world = World.Load())
     world.Buy("TeleportScroll_KP");
     Console.WriteLine($"Alice carries {world.Carried("TeleportScroll_KP").m_stack} scroll(s)");
 
-    world.Use("TeleportScroll_KP");
-    Frames.Run(Frames.Step);
-    Console.WriteLine(string.Join(Environment.NewLine, Frames.Drawn));
-    Frames.Click = "Bob";
-    Frames.Run(4f);
+    ReadAndPick("Bob");
     Console.WriteLine($"Alice stands at {world.Alice.transform.position} facing {world.Alice.transform.forward}; Bob at {bob.transform.position} facing {bob.transform.forward}");
     Console.WriteLine($"Alice carries {world.Carried("TeleportScroll_KP")?.m_stack ?? 0} scroll(s)");
 
@@ -45,10 +41,16 @@ using (World world = World.Load())
     world.Use("TeleportScroll_KP");
     Frames.Run(300f);
     world.Plugin.Config.Bind("General", "TestFakePlayer", false, "").Value = true;
-    world.Use("TeleportScroll_KP");
-    Frames.Run(Frames.Step);
-    Console.WriteLine(string.Join(Environment.NewLine, Frames.Drawn));
-    Frames.Click = "Testowy gracz";
-    Frames.Run(4f);
+    ReadAndPick("Testowy gracz");
     Console.WriteLine($"Alice stands at {world.Alice.transform.position}");
+
+    // Alice reads a scroll, the menu is printed, she picks the target and the reading runs.
+    void ReadAndPick(string target)
+    {
+        world.Use("TeleportScroll_KP");
+        Frames.Run(Frames.Step);
+        Console.WriteLine(string.Join(Environment.NewLine, Frames.Drawn));
+        Frames.Click = target;
+        Frames.Run(4f);
+    }
 }

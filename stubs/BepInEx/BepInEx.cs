@@ -72,9 +72,11 @@ namespace BepInEx.Configuration
         public ConfigDescription(string description, object acceptableValues = null, params object[] tags)
         {
             Description = description;
+            Tags = tags;
         }
 
         public string Description { get; }
+        public object[] Tags { get; }
     }
 
     public abstract class ConfigEntryBase
