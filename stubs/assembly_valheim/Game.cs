@@ -235,8 +235,8 @@ public struct ZDOID
 }
 
 /// <summary>
-/// Another game on the network, as the host adds it (OnNewConnection gives it its id). One that runs the mods runs the same
-/// handlers as this game, as itself.
+/// Another game on the network, as the host adds it (OnNewConnection gives it its id). One that
+/// runs the mods runs the same handlers as this game, as itself.
 /// </summary>
 public class ZNetPeer
 {
