@@ -31,7 +31,7 @@ public class JobTests
         world.Start(server);
         if (!server)
             world.Join("Server", serverHasMod, server: true);
-        world.Alice.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(Scroll), 1);
+        Give(world, Scroll);
         return world;
     }
 
@@ -45,6 +45,8 @@ public class JobTests
         bob.transform.rotation = Quaternion.Euler(0f, 90f, 0f);
         return bob;
     }
+
+    private static void Give(World world, string name) => world.Alice.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(name), 1);
 
     private static void Set<T>(World world, string section, string key, T value) => world.Plugin.Config.Bind(section, key, value, "").Value = value;
 
@@ -215,7 +217,7 @@ public class JobTests
         using (World world = World.Load())
         {
             world.Start(server: false);
-            world.Alice.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(Scroll), 1);
+            Give(world, Scroll);
             Frames.Run(9f);
             world.Use(Scroll);
             Frames.Run(2f);
@@ -229,7 +231,7 @@ public class JobTests
     {
         using (World world = Start())
         {
-            world.Alice.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Resin"), 1);
+            Give(world, "Resin");
             world.Use("Resin");
             Assert.Equal(new[] { "Used $item_resin" }, world.Alice.m_messages);
             Assert.Empty(Screen());
@@ -246,7 +248,7 @@ public class JobTests
         using (World world = Start())
         {
             JoinBob(world);
-            world.Alice.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(Scroll), 1);
+            Give(world, Scroll);
             world.Use(Scroll);
             Screen("Bob");
             world.Use(Scroll);
@@ -317,7 +319,7 @@ public class JobTests
             if (fault == "stray reply")
                 ZRoutedRpc.instance.InvokeRoutedRPC(ZNet.instance.m_uid, "KP_TPScroll_Reply", new Vector3(1f, 1f, 1f), Quaternion.identity);
             else if (fault == "CopperOre")
-                world.Alice.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(fault), 1);
+                Give(world, fault);
             else if (fault == "no scroll")
                 world.Alice.GetInventory().RemoveOneItem(world.Carried(Scroll));
             else if (fault == "dead")
