@@ -16,7 +16,7 @@ namespace PlayerTeleportScroll
     {
         static bool Prefix(Humanoid __instance, ItemDrop.ItemData item)
         {
-            if (item?.m_dropPrefab == null || item.m_dropPrefab.name != "TeleportScroll_KP") return true;
+            if (item?.m_dropPrefab == null || item.m_dropPrefab.name != Plugin.PrefabName) return true;
             if (__instance == Player.m_localPlayer) Plugin.Instance.OnScrollUsed();
             // Returning false skips the game's own UseItem for every scroll, so a non-local
             // humanoid using one does nothing rather than falling through to default handling.
@@ -51,9 +51,9 @@ namespace PlayerTeleportScroll
             if (key.Length > 0 && (ZoneSystem.instance == null || !ZoneSystem.instance.GetGlobalKey(key))) return;
 
             // Don't add a duplicate.
-            if (__result.Any(t => t.m_prefab != null && t.m_prefab.name == "TeleportScroll_KP")) return;
+            if (__result.Any(t => t.m_prefab != null && t.m_prefab.name == Plugin.PrefabName)) return;
 
-            GameObject prefab = ObjectDB.instance?.GetItemPrefab("TeleportScroll_KP");
+            GameObject prefab = ObjectDB.instance?.GetItemPrefab(Plugin.PrefabName);
             ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
             if (drop == null) return;
 
